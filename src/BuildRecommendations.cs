@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -351,5 +352,95 @@ namespace RoR2BuildAssistant
         /// single entry holding 3 and "b". It returns this so calls can be chained.
         /// </summary>
         public SurvivorProfile Prefer(string itemToken, int bonus, string reason) { Overrides[itemToken] = new KeyValuePair<int, string>(bonus, reason); return this; }
+    }
+
+    internal static class SurvivorProfiles
+    {
+        /// <summary>
+        /// The middle of the weight scale, which runs from 1 to 9 in this table. FallbackValue
+        /// multiplies the weight by 0.8, so 5 gives 4.0, below the first copy of most modelled
+        /// common items, and 9 gives 7.2.
+        /// </summary>
+        private const int Neutral = 5;
+
+        /// <summary>
+        /// Every BuildTag starts at Neutral, so Weights always holds all of them. Each pair then
+        /// writes through the indexer, and a tag given twice keeps the later weight.
+        /// </summary>
+        private static SurvivorProfile P(string token, string focus, params KeyValuePair<BuildTag, int>[] weights)
+        {
+            var profile = new SurvivorProfile { Token = token, Focus = focus, Weights = new Dictionary<BuildTag, int>() };
+            foreach (BuildTag tag in Enum.GetValues(typeof(BuildTag))) profile.Weights[tag] = Neutral;
+            foreach (var weight in weights) profile.Weights[weight.Key] = weight.Value;
+            return profile;
+        }
+        private static KeyValuePair<BuildTag, int> W(BuildTag tag, int weight) { return new KeyValuePair<BuildTag, int>(tag, weight); }
+
+        /// <summary>
+        /// Neutral on every tag and without Focus, so the build list shows no focus line.
+        /// </summary>
+        public static readonly SurvivorProfile Default = P(string.Empty, null);
+
+        /// <summary>
+        /// Keyed by Token with OrdinalIgnoreCase, the same keys as SurvivorCombat and
+        /// SurvivorBuilds. ToDictionary throws on a repeated token, which surfaces as
+        /// TypeInitializationException on the first use of SurvivorProfiles.
+        /// </summary>
+        private static readonly Dictionary<string, SurvivorProfile> All = new[]
+        {
+            P("COMMANDO", "Cadência e efeitos ao acertar: o Tiro Duplo ativa tudo o tempo todo.",
+                W(BuildTag.AttackSpeed, 8), W(BuildTag.OnHit, 8), W(BuildTag.Crit, 6), W(BuildTag.Cooldown, 3)),
+            P("HUNTRESS", "Crítico e velocidade: atire correndo, e cada crítico da Rajada dobra as flechas.",
+                W(BuildTag.Crit, 9), W(BuildTag.Mobility, 8), W(BuildTag.AttackSpeed, 7), W(BuildTag.SecondaryCharge, 6), W(BuildTag.Healing, 6), W(BuildTag.Melee, 2)),
+            P("BANDIT2", "Golpes pesados e menos recarga: cada abate com a especial reinicia tudo.",
+                W(BuildTag.Damage, 7), W(BuildTag.BossDamage, 7), W(BuildTag.Cooldown, 7), W(BuildTag.SecondaryCharge, 7), W(BuildTag.OnKill, 6), W(BuildTag.AttackSpeed, 3)),
+            P("TOOLBOT", "Cadência acima de tudo: muitos pregos por segundo ativam muitos efeitos.",
+                W(BuildTag.AttackSpeed, 9), W(BuildTag.OnHit, 7), W(BuildTag.Defense, 6), W(BuildTag.Cooldown, 3)),
+            P("ENGI", "As torretas herdam seus itens: aliados, cura e defesa valem em dobro.",
+                W(BuildTag.Allies, 9), W(BuildTag.Defense, 7), W(BuildTag.Healing, 7), W(BuildTag.OnHit, 7), W(BuildTag.SecondaryCharge, 6), W(BuildTag.Mobility, 2)),
+            P("MAGE", "Golpes fortes e menos recarga: os Cinturões disparam em quase toda magia.",
+                W(BuildTag.Cooldown, 8), W(BuildTag.BossDamage, 7), W(BuildTag.AreaDamage, 7), W(BuildTag.SecondaryCharge, 7), W(BuildTag.Mobility, 6), W(BuildTag.AttackSpeed, 3), W(BuildTag.Melee, 2)),
+            P("MERC", "Luta de perto e menos recarga: as habilidades deixam você intocável.",
+                W(BuildTag.Melee, 9), W(BuildTag.Cooldown, 8), W(BuildTag.UtilityCharge, 7), W(BuildTag.OnHit, 7), W(BuildTag.SecondaryCharge, 6)),
+            P("TREEBOT", "Vida e cura pagam o custo das habilidades; a Injeção ainda deixa o alvo fraco.",
+                W(BuildTag.Healing, 8), W(BuildTag.Defense, 7), W(BuildTag.BossDamage, 6), W(BuildTag.AreaDamage, 6), W(BuildTag.Cooldown, 6), W(BuildTag.Mobility, 3)),
+            P("LOADER", "Soco e velocidade: chegue rápido e bata forte, sempre de perto.",
+                W(BuildTag.Melee, 9), W(BuildTag.Mobility, 8), W(BuildTag.Damage, 7), W(BuildTag.BossDamage, 7), W(BuildTag.Defense, 6), W(BuildTag.AttackSpeed, 3)),
+            P("CROCO", "Veneno e efeitos negativos: espalhe no grupo e aguente a briga de perto.",
+                W(BuildTag.BossDamage, 7), W(BuildTag.AreaDamage, 7), W(BuildTag.Cooldown, 7), W(BuildTag.Melee, 7), W(BuildTag.Defense, 7), W(BuildTag.Healing, 6), W(BuildTag.Crit, 3)),
+            P("CAPTAIN", "Escopeta de muitos projéteis e golpes do céu: efeitos e menos recarga.",
+                W(BuildTag.OnHit, 7), W(BuildTag.Cooldown, 7), W(BuildTag.UtilityCharge, 7), W(BuildTag.BossDamage, 6), W(BuildTag.Healing, 6), W(BuildTag.Mobility, 3)),
+            P("HERETIC", "A vida cai sozinha: vida e cura primeiro, depois Ruína com abates.",
+                W(BuildTag.Defense, 8), W(BuildTag.Healing, 7), W(BuildTag.OnKill, 7), W(BuildTag.BossDamage, 6), W(BuildTag.Damage, 6)),
+            P("RAILGUNNER", "Tiro no ponto fraco: crítico vira dano, e cada acerto precisa valer muito.",
+                W(BuildTag.Crit, 9), W(BuildTag.Damage, 8), W(BuildTag.BossDamage, 8), W(BuildTag.SecondaryCharge, 7), W(BuildTag.Cooldown, 7), W(BuildTag.AttackSpeed, 3), W(BuildTag.AreaDamage, 3), W(BuildTag.Melee, 1)),
+            P("VOIDSURVIVOR", "Cadência no modo corrompido e vida para ficar nele por mais tempo.",
+                W(BuildTag.AttackSpeed, 7), W(BuildTag.Crit, 7), W(BuildTag.OnHit, 7), W(BuildTag.Defense, 7), W(BuildTag.Healing, 7)),
+            P("SEEKER", "Cura em grupo: Suporte e dano por cura, com golpes de perto.",
+                W(BuildTag.Healing, 9), W(BuildTag.Defense, 6), W(BuildTag.Melee, 6), W(BuildTag.Damage, 6)),
+            P("FALSESON", "Vida extra vira dano e velocidade: empilhe vida e golpes pesados.",
+                W(BuildTag.Defense, 9), W(BuildTag.Damage, 7), W(BuildTag.BossDamage, 7), W(BuildTag.Melee, 7), W(BuildTag.Crit, 6), W(BuildTag.AttackSpeed, 4), W(BuildTag.Mobility, 3)),
+            P("CHEF", "Fogo e óleo em área: efeitos de abate e queima limpam o grupo.",
+                W(BuildTag.AreaDamage, 8), W(BuildTag.OnKill, 7), W(BuildTag.Cooldown, 7), W(BuildTag.SecondaryCharge, 6), W(BuildTag.Crit, 6), W(BuildTag.AttackSpeed, 4)),
+            P("DRIFTER", "Pancada de perto: dano por perto, efeitos e vida para ficar na briga.",
+                W(BuildTag.Melee, 8), W(BuildTag.Defense, 7), W(BuildTag.OnHit, 6), W(BuildTag.Damage, 6)),
+            P("DRONETECH", "Os drones fazem o trabalho: tudo que fortalece aliados vale muito.",
+                W(BuildTag.Allies, 9), W(BuildTag.Cooldown, 7), W(BuildTag.OnHit, 6)),
+            P("ENFORCER", "Fique na frente com o escudo: vida, bloqueio e dano por perto.",
+                W(BuildTag.Defense, 9), W(BuildTag.Melee, 7), W(BuildTag.Healing, 6), W(BuildTag.AttackSpeed, 6), W(BuildTag.Mobility, 2)),
+            P("ACOLYTE", "Cortes rápidos de perto: cadência, efeitos e cura ao acertar.",
+                W(BuildTag.Melee, 8), W(BuildTag.AttackSpeed, 7), W(BuildTag.OnHit, 7), W(BuildTag.Healing, 6), W(BuildTag.Crit, 6))
+        }.ToDictionary(profile => profile.Token, StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Never returns null: a null, empty or unknown body token gives Default. The token goes
+        /// through BuildCoach.ProfileKey, so "COMMANDO_BODY_NAME" finds "COMMANDO". It returns the
+        /// table's own profile, not a copy, so writing to it changes every later caller.
+        /// </summary>
+        public static SurvivorProfile Find(string bodyToken)
+        {
+            SurvivorProfile profile;
+            return All.TryGetValue(BuildCoach.ProfileKey(bodyToken), out profile) ? profile : Default;
+        }
     }
 }

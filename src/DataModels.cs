@@ -4,6 +4,12 @@ using System.Globalization;
 
 namespace RoR2BuildAssistant
 {
+    internal enum BuildTag
+    {
+        AttackSpeed, Crit, Damage, OnHit, AreaDamage, BossDamage, OnKill, Melee,
+        Cooldown, SecondaryCharge, UtilityCharge, Equipment, Mobility, Defense, Healing, Allies
+    }
+
     internal sealed class CombatProfile
     {
         public double HitsPerSecond = 2.0;
@@ -81,6 +87,24 @@ namespace RoR2BuildAssistant
         public bool DeathMark;
         public double DpsMult = 1, EffectiveMult = 1;
         public readonly List<ProcEffect> Procs = new List<ProcEffect>();
+    }
+
+    /// <summary>
+    /// What Compute gives for one inventory: damage per second, effective health, speed and the
+    /// objective's weighted score.
+    /// </summary>
+    internal sealed class CombatResult
+    {
+        public double Dps, Effective, AttackSpeed, Crit, Health, Block, Speed, Score;
+    }
+
+    /// <summary>
+    /// One chance-based extra hit. With Total it scales with the full per-hit damage, else with base damage and crit.
+    /// </summary>
+    internal sealed class ProcEffect
+    {
+        public double Chance, Damage, Targets;
+        public bool Total;
     }
 
     internal sealed class ItemEffect

@@ -1,0 +1,2 @@
+// Placeholder; the host is being written.
+internal static class Program { static void Main() { } }
