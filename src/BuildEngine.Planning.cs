@@ -40,6 +40,15 @@ namespace RoR2BuildAssistant
                 string quota = QuotaTier(availableTiers[token]);
                 room.TryGetValue(quota, out count);
                 room[quota] = count - copies;
+                // WithItem turned the copies of the item this one corrupts into this one, so that
+                // item leaves the plan and gives its room back.
+                string base_;
+                if (Corrupts.TryGetValue(token, out base_) && targets.TryGetValue(base_, out count))
+                {
+                    targets.Remove(base_);
+                    order.RemoveAll(entry => string.Equals(entry, base_, StringComparison.OrdinalIgnoreCase));
+                    room[QuotaTier(availableTiers[base_])] += count;
+                }
             };
             // Archetypes without a Must list pass null. Each available Must token is anchored
             // once, in its listed order, whatever room its quota has.
@@ -56,7 +65,10 @@ namespace RoR2BuildAssistant
                         // took over count toward the void item's cap.
                         current.TryGetValue(token, out owned);
                         room.TryGetValue(QuotaTier(availableTiers[token]), out left);
-                        return owned < MaxCopies(token, availableTiers[token]) && left > 0;
+                        // Beside its void item a picked copy would turn into the void item, so
+                        // the item it corrupts is no candidate then.
+                        return owned < MaxCopies(token, availableTiers[token]) && left > 0
+                            && !Corrupts.Any(pair => targets.ContainsKey(pair.Key) && string.Equals(pair.Value, token, StringComparison.OrdinalIgnoreCase));
                     })
                     .Select(token => Gain(current, token))
                     .OrderByDescending(gain => gain.Score).FirstOrDefault();
