@@ -114,6 +114,8 @@ namespace RoR2
         static CharacterBody Body(string[] cells, bool survivor)
         {
             var prefab = new GameObject(cells[1]);
+            // A prefab is an asset, not part of the scene.
+            GameObject.Roots.Remove(prefab);
             prefab.SetActive(false);
             var body = prefab.AddComponent<CharacterBody>();
             Func<int, float> number = index => float.Parse(cells[index], CultureInfo.InvariantCulture);
