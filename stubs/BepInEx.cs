@@ -52,8 +52,7 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; private set; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public ManualLogSource(string sourceName) { }
         public void LogInfo(object data) { Console.WriteLine("[Info] " + data); }
         public void LogWarning(object data) { Console.WriteLine("[Warning] " + data); }
     }

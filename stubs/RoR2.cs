@@ -24,11 +24,11 @@ namespace RoR2
         public PickupIndex(int value) { this.value = value; }
     }
 
-    public class RuleChoiceDef { public string globalName; }
+    public class RuleChoiceDef { }
 
     public class ExpansionDef
     {
-        public string name, nameToken;
+        public string nameToken;
         public RuleChoiceDef enabledChoice;
     }
 
@@ -44,7 +44,7 @@ namespace RoR2
     public class EquipmentDef
     {
         public string name, nameToken, descriptionToken;
-        public bool isLunar, isElite;
+        public bool isLunar;
         public ExpansionDef requiredExpansion;
         public EquipmentIndex equipmentIndex;
     }
@@ -87,7 +87,7 @@ namespace RoR2
                         hidden = cells[4] == "NoTier", requiredExpansion = Expansion(cells[5]), itemIndex = (ItemIndex)Items.Count });
                     break;
                 case "equipment":
-                    Equipment.Add(new EquipmentDef { name = cells[1], nameToken = cells[2], descriptionToken = cells[3], isLunar = cells[4] == "Lunar", isElite = cells[4] == "Elite",
+                    Equipment.Add(new EquipmentDef { name = cells[1], nameToken = cells[2], descriptionToken = cells[3], isLunar = cells[4] == "Lunar",
                         requiredExpansion = Expansion(cells[5]), equipmentIndex = (EquipmentIndex)Equipment.Count });
                     break;
                 case "survivor":
@@ -107,7 +107,7 @@ namespace RoR2
             if (string.IsNullOrEmpty(name)) return null;
             ExpansionDef found;
             if (!Expansions.TryGetValue(name, out found))
-                Expansions[name] = found = new ExpansionDef { name = name, nameToken = name + "_NAME", enabledChoice = new RuleChoiceDef { globalName = "Expansions." + name + ".On" } };
+                Expansions[name] = found = new ExpansionDef { nameToken = name + "_NAME", enabledChoice = new RuleChoiceDef() };
             return found;
         }
 
