@@ -16,7 +16,7 @@ namespace RoR2
     public enum BodyIndex { None = -1 }
     public enum SurvivorIndex { None = -1 }
     public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier, VoidTier1, VoidTier2, VoidTier3, VoidBoss, Hex }
-    public enum DamageColorIndex { Default, Bleed, Heal, Item, Fragile, WeakPoint, Poison, CritHeal, Void, Luminous, DeathMark, Sniper, Count }
+    public enum DamageColorIndex { Default, Bleed, Heal, Item, Fragile, WeakPoint }
 
     public struct PickupIndex
     {
