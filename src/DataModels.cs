@@ -99,7 +99,8 @@ namespace RoR2BuildAssistant
     }
 
     /// <summary>
-    /// One chance-based extra hit. With Total it scales with the full per-hit damage, else with base damage and crit.
+    /// One chance-based extra hit. With Total it scales with the full per-hit damage, otherwise
+    /// with base damage and crit.
     /// </summary>
     internal sealed class ProcEffect
     {
