@@ -436,12 +436,10 @@ namespace Example
         static void Give(string token, int count)
         {
             Inventory inventory = Body().inventory;
-            ItemDef item = GameData.Items.FirstOrDefault(def => Is(def.nameToken, "ITEM_" + token + "_NAME"));
-            EquipmentDef equipment = GameData.Equipment.FirstOrDefault(def => Is(def.nameToken, "EQUIPMENT_" + token + "_NAME"));
-            if (item != null) inventory.GiveItem(item.itemIndex, count);
-            else if (equipment == null) throw new ArgumentException("unknown item or equipment: " + token);
-            else if (count > 0) inventory.SetEquipmentIndex(equipment.equipmentIndex);
-            else if (inventory.currentEquipmentIndex == equipment.equipmentIndex) inventory.SetEquipmentIndex(EquipmentIndex.None);
+            PickupDef pickup = PickupCatalog.GetPickupDef(Pickup(token));
+            if (pickup.itemIndex != ItemIndex.None) inventory.GiveItem(pickup.itemIndex, count);
+            else if (count > 0) inventory.SetEquipmentIndex(pickup.equipmentIndex);
+            else if (inventory.currentEquipmentIndex == pickup.equipmentIndex) inventory.SetEquipmentIndex(EquipmentIndex.None);
         }
 
         static void Skill(string slot, string name, string token)
