@@ -116,7 +116,7 @@ namespace RoR2BuildAssistant
         private readonly Dictionary<string, string> selections = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, int> inventory = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         private BuildEngine engine;
-        private readonly Dictionary<string, ItemCard> cards = new Dictionary<string, ItemCard>(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, ItemCard> cards = new Dictionary<string, ItemCard>(StringComparer.OrdinalIgnoreCase);
         private int hexCount;
         private SurvivorProfile profile = SurvivorProfiles.Default;
         private string planSignature = "";
@@ -194,14 +194,16 @@ namespace RoR2BuildAssistant
             var key = ProfileKey(bodyToken);
             updates++;
             inventory.Clear();
-            cards.Clear();
+            // Filled apart and then swapped in, never cleared: a background plan may still be
+            // reading the last one through FallbackValue.
+            var known = new Dictionary<string, ItemCard>(StringComparer.OrdinalIgnoreCase);
             hexCount = 0;
             var descriptions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             var tiers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var card in catalog)
             {
                 if (string.IsNullOrEmpty(card.Token)) continue;
-                cards[card.Token] = card;
+                known[card.Token] = card;
                 if (!string.IsNullOrEmpty(card.Description)) descriptions[card.Token] = card.Description;
                 // Only permanent counts feed hexCount.
                 if (card.Tier == "Hex") hexCount += card.PermanentCount;
@@ -211,6 +213,7 @@ namespace RoR2BuildAssistant
                 // part of the signature.
                 if (card.Category == "Item" && card.IsEligible && !card.Hidden && PlanTiers.Contains(card.Tier)) tiers[card.Token] = card.Tier;
             }
+            cards = known;
             // The survival weight grows with difficulty and danger and is capped at 1.4. For
             // example, difficulty 3 and danger 0.05 give 0.55 + 0.15 + 0.2 = 0.9.
             var objective = new Objective { Survival = Math.Min(1.4, 0.55 + 0.05 * Math.Max(0.0, difficulty) + danger * 4.0), Mobility = 0.25 };
@@ -551,8 +554,9 @@ namespace RoR2BuildAssistant
             var tags = ItemCatalogTags.For(token, card.Category == "Equipamento");
             if (tags.Length == 0) return 0;
             // The strongest tag weight is scaled by 0.8, so weight 5 gives 4.0. Unknown cards and
-            // items without tags give 0.
-            var strongest = tags.Max(tag => { int weight; return profile.Weights.TryGetValue(tag, out weight) ? weight : 0; });
+            // items without tags give 0. The weights are those of the survivor whose plan was
+            // asked for last: a plan in the background needs them before profile changes.
+            var strongest = tags.Max(tag => { int weight; return pendingProfile.Weights.TryGetValue(tag, out weight) ? weight : 0; });
             return strongest * 0.8;
         }
         public List<BarEntry> Bar()

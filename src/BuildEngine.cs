@@ -306,15 +306,23 @@ namespace RoR2BuildAssistant
             copy.TryGetValue(token, out owned);
             // A missing token starts from 0, because TryGetValue leaves owned at its default.
             copy[token] = owned + copies;
-            // A void item turns every copy of the item it corrupts into itself.
+            // A void item turns every copy of the item it corrupts into itself, those held before
+            // it and those added after it.
             string base_;
-            // Example: {BEAR: 3} plus one BEARVOID gives {BEAR: 0, BEARVOID: 4}. The base entry
-            // stays at 0 instead of being removed, and Evaluate skips it.
+            // Example: {BEAR: 3} plus one BEARVOID gives {BEAR: 0, BEARVOID: 4}, and {BEARVOID: 1}
+            // plus one BEAR gives {BEAR: 0, BEARVOID: 2}. The base entry stays at 0 instead of
+            // being removed, and Evaluate skips it.
             if (Corrupts.TryGetValue(token, out base_) && copy.TryGetValue(base_, out owned) && owned > 0)
             {
                 copy[token] += owned;
                 copy[base_] = 0;
             }
+            foreach (var pair in Corrupts)
+                if (string.Equals(pair.Value, token, StringComparison.OrdinalIgnoreCase) && copy.TryGetValue(pair.Key, out owned) && owned > 0)
+                {
+                    copy[pair.Key] += copy[token];
+                    copy[token] = 0;
+                }
             return copy;
         }
 
@@ -509,8 +517,10 @@ namespace RoR2BuildAssistant
                         int owned;
                         current.TryGetValue(token, out owned);
                         // The per-token cap is MaxCopies × level: a Tier2 item at level 2 may
-                        // reach 12 copies.
-                        return owned < MaxCopies(token, tier) * level;
+                        // reach 12 copies. As in PlanTargets, the item a held void item corrupts
+                        // is no candidate, since its copies would turn into the void item.
+                        return owned < MaxCopies(token, tier) * level
+                            && !Corrupts.Any(pair => current.ContainsKey(pair.Key) && current[pair.Key] > 0 && string.Equals(pair.Value, token, StringComparison.OrdinalIgnoreCase));
                     })
                     .Select(token => Gain(current, token))
                     .OrderByDescending(gain => gain.Score).FirstOrDefault();

@@ -79,6 +79,11 @@ namespace RoR2BuildAssistant.Tests
                 Assert.False(targets.ContainsKey("MISSILE") && targets.ContainsKey("MISSILEVOID"));
                 Assert.Equal(targets.Keys.OrderBy(key => key), order.OrderBy(key => key));
             }
+            // A copy of the base item taken beside its void item turns into the void item.
+            var held = new Dictionary<string, int> { ["BEARVOID"] = 1 };
+            Assert.Equal(engine.Gain(held, "BEARVOID").Score, engine.Gain(held, "BEAR").Score, 6);
+            engine.Extend(held, tiers.Keys, tiers, "Tier1", 10, 1);
+            Assert.DoesNotContain("BEAR", held.Keys);
         }
 
         [Fact]
