@@ -104,7 +104,7 @@ namespace RoR2BuildAssistant
         /// <summary>
         /// Any build whose archetype key equals this value is treated as the custom build.
         /// </summary>
-        private const string CustomKey = "minha";
+        internal const string CustomKey = "minha";
         /// <summary>
         /// This is above the 999 cap on other option values.
         /// </summary>

@@ -79,7 +79,7 @@ namespace RoR2BuildAssistant
             var rect = (RectTransform)root.transform;
             var parentRect = rect.parent as RectTransform;
             if (parentRect == null) return;
-            // O texto encolhe o suficiente para o aparelho inteiro caber no campo.
+            // O painel inteiro encolhe o suficiente para caber na altura do pai.
             float fit = Mathf.Min(Scale, parentRect.rect.height * 0.96f / Mathf.Max(rect.rect.height, 1f));
             // The scale is only written when it changes, so the layout is not dirtied on every
             // call.
@@ -208,21 +208,21 @@ namespace RoR2BuildAssistant
                 NativeUi.Text(root.transform, "<style=cStack>Esta build está vazia. Toque em um item abaixo para adicionar.</style>", 13f, TMPro.TextAlignmentOptions.TopLeft);
             else
             {
-                var ownWire = NativeUi.Rect("Itens", root.transform).gameObject.AddComponent<GridLayoutGroup>();
+                var ownGrid = NativeUi.Rect("Itens", root.transform).gameObject.AddComponent<GridLayoutGroup>();
                 // Four 97 cells plus three 6 gaps fill exactly 406.
-                ownWire.cellSize = new Vector2(97f, 46f);
-                ownWire.spacing = new Vector2(ButtonGap, ButtonGap);
-                ownWire.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
-                ownWire.constraintCount = 4;
-                foreach (var entry in current) EditCell(ownWire.transform, entry, coach);
+                ownGrid.cellSize = new Vector2(97f, 46f);
+                ownGrid.spacing = new Vector2(ButtonGap, ButtonGap);
+                ownGrid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
+                ownGrid.constraintCount = 4;
+                foreach (var entry in current) EditCell(ownGrid.transform, entry, coach);
             }
             NativeUi.Text(root.transform, "<style=cIsUtility>ADICIONAR ITEM</style>  <style=cStack>(os melhores para " + coach.SurvivorName + " primeiro; o número é quantos já estão na build)</style>", 13f, TMPro.TextAlignmentOptions.TopLeft);
-            var tiersWire = NativeUi.Rect("Raridades", root.transform).gameObject.AddComponent<GridLayoutGroup>();
+            var tiersGrid = NativeUi.Rect("Raridades", root.transform).gameObject.AddComponent<GridLayoutGroup>();
             // Três abas dividindo a largura do painel.
-            tiersWire.cellSize = new Vector2(131.33333f, 28f);
-            tiersWire.spacing = new Vector2(ButtonGap, ButtonGap);
-            tiersWire.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
-            tiersWire.constraintCount = 3;
+            tiersGrid.cellSize = new Vector2(131.33333f, 28f);
+            tiersGrid.spacing = new Vector2(ButtonGap, ButtonGap);
+            tiersGrid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
+            tiersGrid.constraintCount = 3;
             string[] tierLabels = { "Comuns", "Incomuns", "Lendários" };
             string[] tierKeys = { "Tier1", "Tier2", "Tier3" };
             for (int t = 0; t < 3; t++)
@@ -230,20 +230,20 @@ namespace RoR2BuildAssistant
                 // The lambda needs its own copy. A captured for-loop variable is shared, and every
                 // tab would see its final value, 3.
                 int index = t;
-                AddAction(tiersWire.transform, tierLabels[t], () =>
+                AddAction(tiersGrid.transform, tierLabels[t], () =>
                 {
                     CatalogTier = index;
                     signature = "";
                 }, CatalogTier == t ? new Color(0.13f, 0.42f, 0.55f, 0.95f) : new Color(0.12f, 0.14f, 0.18f, 0.95f), 28f);
             }
             // Grade de 9 por fileira.
-            var wire = NativeUi.Rect("Catalogo", root.transform).gameObject.AddComponent<GridLayoutGroup>();
-            wire.cellSize = new Vector2(38f, 38f);
-            wire.spacing = new Vector2(4f, 4f);
-            wire.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
-            wire.constraintCount = 9;
+            var catalogGrid = NativeUi.Rect("Catalogo", root.transform).gameObject.AddComponent<GridLayoutGroup>();
+            catalogGrid.cellSize = new Vector2(38f, 38f);
+            catalogGrid.spacing = new Vector2(4f, 4f);
+            catalogGrid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
+            catalogGrid.constraintCount = 9;
             // The clamp keeps an out-of-range CatalogTier from indexing past tierKeys.
-            foreach (var card in coach.Catalog(tierKeys[Mathf.Clamp(CatalogTier, 0, 2)])) CatalogTile(wire.transform, card, coach);
+            foreach (var card in coach.Catalog(tierKeys[Mathf.Clamp(CatalogTier, 0, 2)])) CatalogTile(catalogGrid.transform, card, coach);
             // Indexes 6 and 7 are read below, so shorter stats arrays skip this block.
             if (stats.Length >= 8)
             {
@@ -321,42 +321,42 @@ namespace RoR2BuildAssistant
         static void CatalogTile(Transform parent, ItemCard card, BuildCoach coach)
         {
             var color = NativeUi.TierColor(card.Tier);
-            var oneCell = NativeUi.Rect("Item", parent);
-            var image = NativeUi.Panel(oneCell.gameObject, new Color(color.r * 0.3f, color.g * 0.3f, color.b * 0.3f, 0.9f), true);
-            var button = oneCell.gameObject.AddComponent<RoR2.UI.MPButton>();
+            var cell = NativeUi.Rect("Item", parent);
+            var image = NativeUi.Panel(cell.gameObject, new Color(color.r * 0.3f, color.g * 0.3f, color.b * 0.3f, 0.9f), true);
+            var button = cell.gameObject.AddComponent<RoR2.UI.MPButton>();
             button.targetGraphic = image;
             button.allowAllEventSystems = true;
             string token = card.Token;
             button.onClick.AddListener(() => coach.Adjust(token, 1));
-            NativeUi.Icon(oneCell, card, false);
-            int has = coach.TargetOf(token);
+            NativeUi.Icon(cell, card, false);
+            int inBuild = coach.TargetOf(token);
             // The count badge appears only for items already in the build.
-            if (has > 0)
+            if (inBuild > 0)
             {
-                var number = NativeUi.Text(oneCell, "<style=cIsHealing>" + has + "</style>", 15f, TMPro.TextAlignmentOptions.BottomRight);
+                var number = NativeUi.Text(cell, "<style=cIsHealing>" + inBuild + "</style>", 15f, TMPro.TextAlignmentOptions.BottomRight);
                 var numberRect = (RectTransform)number.transform;
                 numberRect.anchorMin = Vector2.zero;
                 numberRect.anchorMax = Vector2.one;
                 numberRect.offsetMin = Vector2.zero;
                 numberRect.offsetMax = new Vector2(-2f, 0f);
             }
-            NativeUi.SetTooltip(oneCell.gameObject, card.Name, color, (string.IsNullOrEmpty(card.NativeDescription) ? "Descrição indisponível." : card.NativeDescription)
+            NativeUi.SetTooltip(cell.gameObject, card.Name, color, (string.IsNullOrEmpty(card.NativeDescription) ? "Descrição indisponível." : card.NativeDescription)
                                                                       + "\n\n" + coach.OptionReason(card) + "\n\n<style=cIsHealing>Toque para adicionar à build.</style>");
         }
 
         static void AddAction(Transform parent, string label, Action onClick, Color color, float height = 30f)
         {
-            var actionWire = NativeUi.Rect("Acao", parent);
-            var image = NativeUi.Panel(actionWire.gameObject, color, true);
-            var button = actionWire.gameObject.AddComponent<RoR2.UI.MPButton>();
+            var actionRect = NativeUi.Rect("Acao", parent);
+            var image = NativeUi.Panel(actionRect.gameObject, color, true);
+            var button = actionRect.gameObject.AddComponent<RoR2.UI.MPButton>();
             button.targetGraphic = image;
             button.allowAllEventSystems = true;
             button.onClick.AddListener(() => onClick());
-            var cell = actionWire.gameObject.AddComponent<LayoutElement>();
+            var cell = actionRect.gameObject.AddComponent<LayoutElement>();
             // The vertical layout controls child heights, so this element is what gives each
             // action row its height.
             cell.minHeight = cell.preferredHeight = height;
-            var text = NativeUi.Text(actionWire, label, 14f, TMPro.TextAlignmentOptions.MidlineLeft);
+            var text = NativeUi.Text(actionRect, label, 14f, TMPro.TextAlignmentOptions.MidlineLeft);
             text.enableWordWrapping = false;
             var textRect = (RectTransform)text.transform;
             textRect.anchorMin = Vector2.zero;
@@ -368,26 +368,26 @@ namespace RoR2BuildAssistant
         // Botão de uma build: na partida mostra o percentual, fora dela a nota.
         static void AddButton(Transform parent, GeneratedBuild build, BuildCoach coach, bool inRun)
         {
-            var buttonWire = NativeUi.Rect("Build", parent);
+            var buttonRect = NativeUi.Rect("Build", parent);
             // This is reference equality, so the selected build must be the same instance held in
             // Builds.
             bool selected = coach.Selected == build;
-            var image = NativeUi.Panel(buttonWire.gameObject, selected ? new Color(0.13f, 0.42f, 0.55f, 0.95f) : new Color(0.12f, 0.14f, 0.18f, 0.95f), true);
-            var button = buttonWire.gameObject.AddComponent<RoR2.UI.MPButton>();
+            var image = NativeUi.Panel(buttonRect.gameObject, selected ? new Color(0.13f, 0.42f, 0.55f, 0.95f) : new Color(0.12f, 0.14f, 0.18f, 0.95f), true);
+            var button = buttonRect.gameObject.AddComponent<RoR2.UI.MPButton>();
             button.targetGraphic = image;
             button.allowAllEventSystems = true;
             button.onClick.AddListener(() => coach.Select(build));
             // No encontro cada build tem o percentual de quanto ela combina com o que já foi pego.
             string score = "<style=cStack>" + (inRun ? coach.MatchPercent(build) + "%"
-                                                     : build.Archetype.Key == "minha" ? "sua" : Mathf.RoundToInt((float)build.Rating).ToString()) + "</style>";
-            var text = NativeUi.Text(buttonWire, (selected ? "<style=cIsHealing>" + build.Name + "</style>" : build.Name) + "  " + score, 14f, TMPro.TextAlignmentOptions.MidlineLeft);
+                                                     : build.Archetype.Key == BuildCoach.CustomKey ? "sua" : Mathf.RoundToInt((float)build.Rating).ToString()) + "</style>";
+            var text = NativeUi.Text(buttonRect, (selected ? "<style=cIsHealing>" + build.Name + "</style>" : build.Name) + "  " + score, 14f, TMPro.TextAlignmentOptions.MidlineLeft);
             text.enableWordWrapping = false;
             var textRect = (RectTransform)text.transform;
             textRect.anchorMin = Vector2.zero;
             textRect.anchorMax = Vector2.one;
             textRect.offsetMin = new Vector2(8f, 0f);
             textRect.offsetMax = new Vector2(-4f, 0f);
-            NativeUi.SetTooltip(buttonWire.gameObject, build.Name, new Color(0.43f, 0.82f, 1f), coach.DescribeBuild(build));
+            NativeUi.SetTooltip(buttonRect.gameObject, build.Name, new Color(0.43f, 0.82f, 1f), coach.DescribeBuild(build));
         }
     }
 }
