@@ -42,12 +42,12 @@ namespace RoR2BuildAssistant
                 room[quota] = count - copies;
                 // WithItem turned the copies of the item this one corrupts into this one, so that
                 // item leaves the plan and gives its room back.
-                string base_;
-                if (Corrupts.TryGetValue(token, out base_) && targets.TryGetValue(base_, out count))
+                string baseItem;
+                if (Corrupts.TryGetValue(token, out baseItem) && targets.TryGetValue(baseItem, out count))
                 {
-                    targets.Remove(base_);
-                    order.RemoveAll(entry => string.Equals(entry, base_, StringComparison.OrdinalIgnoreCase));
-                    room[QuotaTier(availableTiers[base_])] += count;
+                    targets.Remove(baseItem);
+                    order.RemoveAll(entry => string.Equals(entry, baseItem, StringComparison.OrdinalIgnoreCase));
+                    room[QuotaTier(availableTiers[baseItem])] += count;
                 }
             };
             // Archetypes without a Must list pass null. Each available Must token is anchored

@@ -308,14 +308,14 @@ namespace RoR2BuildAssistant
             copy[token] = owned + copies;
             // A void item turns every copy of the item it corrupts into itself, those held before
             // it and those added after it.
-            string base_;
+            string baseItem;
             // Example: {BEAR: 3} plus one BEARVOID gives {BEAR: 0, BEARVOID: 4}, and {BEARVOID: 1}
             // plus one BEAR gives {BEAR: 0, BEARVOID: 2}. The base entry stays at 0 instead of
             // being removed, and Evaluate skips it.
-            if (Corrupts.TryGetValue(token, out base_) && copy.TryGetValue(base_, out owned) && owned > 0)
+            if (Corrupts.TryGetValue(token, out baseItem) && copy.TryGetValue(baseItem, out owned) && owned > 0)
             {
                 copy[token] += owned;
-                copy[base_] = 0;
+                copy[baseItem] = 0;
             }
             foreach (var pair in Corrupts)
                 if (string.Equals(pair.Value, token, StringComparison.OrdinalIgnoreCase) && copy.TryGetValue(pair.Key, out owned) && owned > 0)
@@ -961,7 +961,7 @@ namespace RoR2BuildAssistant
                 E("ARMORREDUCTIONONHIT", "tira muita armadura do alvo: todo dano sobe, principalmente em chefes", P(),
                     (s, n, v) => { s.DpsMult *= 1.45; s.Debuffs += 0.2; }),
                 E("PERMANENTDEBUFFONHIT", "cada acerto tira armadura para sempre", P(),
-                    (s, n, v) => { s.DpsMult *= 1.0 + System.Math.Min(0.8, 0.2 * n); s.Debuffs += 0.2; }),
+                    (s, n, v) => { s.DpsMult *= 1.0 + Math.Min(0.8, 0.2 * n); s.Debuffs += 0.2; }),
                 E("HEADHUNTER", "ganha o poder dos elites que abate", P(),
                     (s, n, v) => { s.DpsMult *= 1.0 + 0.06 * n; s.Debuffs += 0.1; }),
                 E("BARRIERONOVERHEAL", "cura que sobra vira barreira", P(),

@@ -113,7 +113,7 @@ namespace RoR2BuildAssistant
         public string Token, Note;
         public double[] Defaults;
         /// <summary>
-        /// Receives the state to change, the stack count and Defaults.
+        /// Receives the state to change, the stack count and the stacked values.
         /// </summary>
         public Action<CombatState, int, double[]> Apply;
     }
