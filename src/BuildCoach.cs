@@ -412,7 +412,7 @@ namespace RoR2BuildAssistant
                 return statsLines;
             }
             var none = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            var current = engine.Evaluate(none);
+            var start = engine.Evaluate(none);
             var now = engine.Evaluate(inventory);
             var goal = engine.Evaluate(Selected.Targets);
             var header = showNow ? "<pos=50%>base<pos=68%>agora<pos=85%>build" : "<pos=62%>base<pos=82%>build";
@@ -423,13 +423,13 @@ namespace RoR2BuildAssistant
             var lines = new List<string>
             {
                 "<style=cStack>" + header + "</style>",
-                row("Velocidade de ataque", Mult(current.AttackSpeed), Mult(now.AttackSpeed), "<style=cIsDamage>" + Mult(goal.AttackSpeed) + "</style>"),
-                row("Chance de crítico", Pct(current.Crit), Pct(now.Crit), "<style=cIsDamage>" + Pct(goal.Crit) + "</style>"),
-                row("Vida", Whole(current.Health), Whole(now.Health), "<style=cIsHealing>" + Whole(goal.Health) + "</style>"),
-                row("Bloqueio", Pct(current.Block), Pct(now.Block), "<style=cIsHealing>" + Pct(goal.Block) + "</style>"),
-                row("Velocidade (m/s)", One(current.Speed), One(now.Speed), "<style=cIsUtility>" + One(goal.Speed) + "</style>"),
-                row("Dano total", "x1.0", Mult(now.Dps / Math.Max(current.Dps, 0.01)), "<style=cIsDamage>" + Mult(goal.Dps / Math.Max(current.Dps, 0.01)) + "</style>"),
-                row("Aguenta (vida efetiva)", "x1.0", Mult(now.Effective / Math.Max(current.Effective, 1.0)), "<style=cIsHealing>" + Mult(goal.Effective / Math.Max(current.Effective, 1.0)) + "</style>")
+                row("Velocidade de ataque", Mult(start.AttackSpeed), Mult(now.AttackSpeed), "<style=cIsDamage>" + Mult(goal.AttackSpeed) + "</style>"),
+                row("Chance de crítico", Pct(start.Crit), Pct(now.Crit), "<style=cIsDamage>" + Pct(goal.Crit) + "</style>"),
+                row("Vida", Whole(start.Health), Whole(now.Health), "<style=cIsHealing>" + Whole(goal.Health) + "</style>"),
+                row("Bloqueio", Pct(start.Block), Pct(now.Block), "<style=cIsHealing>" + Pct(goal.Block) + "</style>"),
+                row("Velocidade (m/s)", One(start.Speed), One(now.Speed), "<style=cIsUtility>" + One(goal.Speed) + "</style>"),
+                row("Dano total", "x1.0", Mult(now.Dps / Math.Max(start.Dps, 0.01)), "<style=cIsDamage>" + Mult(goal.Dps / Math.Max(start.Dps, 0.01)) + "</style>"),
+                row("Aguenta (vida efetiva)", "x1.0", Mult(now.Effective / Math.Max(start.Effective, 1.0)), "<style=cIsHealing>" + Mult(goal.Effective / Math.Max(start.Effective, 1.0)) + "</style>")
             };
             statsLines = lines.ToArray();
             return statsLines;
@@ -567,16 +567,16 @@ namespace RoR2BuildAssistant
         {
             if (build == null) return new List<BarEntry>();
             // Only targets present in the current catalog are shown.
-            var done = build.Targets.Where(target => cards.ContainsKey(target.Key)).Select(target => new BarEntry
+            var entries = build.Targets.Where(target => cards.ContainsKey(target.Key)).Select(target => new BarEntry
             {
                 Card = cards[target.Key],
                 Target = target.Value,
                 Owned = OwnedOf(target.Key)
             });
             // Ordem fixa: por tier e nome.
-            if (stable) return done.OrderBy(entry => TierOrder(entry.Card.Tier)).ThenBy(entry => entry.Card.Name).ToList();
+            if (stable) return entries.OrderBy(entry => TierOrder(entry.Card.Tier)).ThenBy(entry => entry.Card.Name).ToList();
             // O que falta vem primeiro, por tier e pelo que mais falta.
-            return done.OrderBy(entry => entry.Remaining == 0).ThenBy(entry => TierOrder(entry.Card.Tier)).ThenByDescending(entry => entry.Remaining).ToList();
+            return entries.OrderBy(entry => entry.Remaining == 0).ThenBy(entry => TierOrder(entry.Card.Tier)).ThenByDescending(entry => entry.Remaining).ToList();
         }
         public int LeftFor(string token)
         {
@@ -831,15 +831,15 @@ namespace RoR2BuildAssistant
             // held. Mobility is 0.8 / 1 / 4 = 0.2, which gives 2.
             var survivalNeed = (objective == null ? 0.7 : objective.Survival) / baseline / 2.0 * (GlassRun ? 2 : 1) * (surviveMode ? 1.5 : 1.0);
             var mobilityNeed = (objective == null ? 0.8 : objective.Mobility) / baseline / 4.0;
-            int body = 0, defense = 0, movement = 0;
+            int other = 0, defense = 0, movement = 0;
             foreach (var pair in inventory)
             {
                 if (DefenseItems.Contains(pair.Key)) defense += pair.Value;
                 else if (MovementItems.Contains(pair.Key)) movement += pair.Value;
-                else body += pair.Value;
+                else other += pair.Value;
             }
-            if (DefenseItems.Contains(token)) return defense < Math.Floor(body * survivalNeed) ? 850 : 300;
-            if (MovementItems.Contains(token)) return movement < Math.Floor(body * mobilityNeed) ? 840 : 400;
+            if (DefenseItems.Contains(token)) return defense < Math.Floor(other * survivalNeed) ? 850 : 300;
+            if (MovementItems.Contains(token)) return movement < Math.Floor(other * mobilityNeed) ? 840 : 400;
             if (card.Tier == "Tier3" || card.Tier == "Boss") return 900;
             return IsCore(token) ? 800 : 500;
         }

@@ -280,17 +280,17 @@ namespace RoR2BuildAssistant
             if (string.IsNullOrEmpty(name) || name == token) name = Humanize(internalName);
             string nativeDescription = Localize(ReadString(definition, "descriptionToken"));
             string description = CleanDescription(nativeDescription);
-            string grade = ReadMember(definition, "tier")==null?null:ReadMember(definition, "tier").ToString();
+            string tier = ReadMember(definition, "tier")==null?null:ReadMember(definition, "tier").ToString();
             // Definitions without a tier member get "LunarEquipment" when isLunar is true,
             // otherwise the category name itself.
-            if(grade==null) grade=Convert.ToBoolean(ReadMember(definition,"isLunar")??false)?"LunarEquipment":category;
+            if(tier==null) tier=Convert.ToBoolean(ReadMember(definition,"isLunar")??false)?"LunarEquipment":category;
             object unlock = ReadMember(definition, "unlockableDef");
             string unlockName = unlock == null ? string.Empty : Localize(ReadString(unlock, "nameToken"));
             object expansion = ReadMember(definition, "requiredExpansion");
             string expansionName = expansion == null ? string.Empty : Localize(ReadString(expansion, "nameToken"));
             // Initial eligibility ignores run rules until RefreshAvailability sets it. Hidden is
             // true only for a bool true value.
-            return new ItemCard { Key = key, Token = ShortToken(token), CatalogIndex = ReadMember(definition, category == "Item" ? "itemIndex" : "equipmentIndex"), ExpansionDef=expansion, Hidden=ReadMember(definition,"hidden") is bool && (bool)ReadMember(definition,"hidden"), Name = name, Description = description, NativeDescription = nativeDescription, Category = category, Tier = grade, Acquisition = AcquisitionFor(grade, category), Unlock = unlockName, Expansion = expansionName, IsEligible = ExpansionIsEnabled(expansion), Definition = definition };
+            return new ItemCard { Key = key, Token = ShortToken(token), CatalogIndex = ReadMember(definition, category == "Item" ? "itemIndex" : "equipmentIndex"), ExpansionDef=expansion, Hidden=ReadMember(definition,"hidden") is bool && (bool)ReadMember(definition,"hidden"), Name = name, Description = description, NativeDescription = nativeDescription, Category = category, Tier = tier, Acquisition = AcquisitionFor(tier, category), Unlock = unlockName, Expansion = expansionName, IsEligible = ExpansionIsEnabled(expansion), Definition = definition };
         }
 
         /// <summary>

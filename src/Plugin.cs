@@ -518,8 +518,8 @@ namespace RoR2BuildAssistant
                 {
                     if (activeOptions[index] == null) continue;
                     // A positive scrap value means the build has no room left for this item.
-                    bool no_room = coach.ScrapValue(activeOptions[index]) > 0;
-                    string text = !assistantOn.Value ? "" : no_room ? "<style=cStack>pode sucatear</style>" : "<style=cDeath>É DA BUILD</style>";
+                    bool noRoom = coach.ScrapValue(activeOptions[index]) > 0;
+                    string text = !assistantOn.Value ? "" : noRoom ? "<style=cStack>pode sucatear</style>" : "<style=cDeath>É DA BUILD</style>";
                     MarkButton(selectionPanel, index, text, false);
                 }
                 return;
