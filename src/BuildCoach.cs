@@ -751,7 +751,7 @@ namespace RoR2BuildAssistant
             // show build progress.
             if (card.Tier == "Hex") return "<style=cDeath>Maldição:</style> só tem penalidade" + (engine != null && BuildEngine.IsModeled(token) ? " (" + engine.Gain(inventory, token, 1).Describe() + ")" : "") + ". " + HexAdvice();
             KeyValuePair<int, string> utility;
-            if (Utility.TryGetValue(token, out utility)) return "<style=cIsUtility>" + Cap(utility.Value) + ".</style>";
+            if (Utility.TryGetValue(token, out utility)) return "<style=cIsUtility>" + Capitalize(utility.Value) + ".</style>";
             if (token.StartsWith("AFFIX", StringComparison.OrdinalIgnoreCase)) return "<style=cIsUtility>Dá o poder de uma elite enquanto estiver equipado.</style>";
             var lines = new List<string>();
             int target;
@@ -775,7 +775,7 @@ namespace RoR2BuildAssistant
             }
             return string.Join("\n", lines.ToArray());
         }
-        private static string Cap(string text)
+        private static string Capitalize(string text)
         {
             return string.IsNullOrEmpty(text) ? text : char.ToUpperInvariant(text[0]) + text.Substring(1);
         }
