@@ -67,8 +67,7 @@ namespace RoR2BuildAssistant
                         room.TryGetValue(QuotaTier(availableTiers[token]), out left);
                         // Beside its void item a picked copy would turn into the void item, so
                         // the item it corrupts is no candidate then.
-                        return owned < MaxCopies(token, availableTiers[token]) && left > 0
-                            && !Corrupts.Any(pair => targets.ContainsKey(pair.Key) && string.Equals(pair.Value, token, StringComparison.OrdinalIgnoreCase));
+                        return owned < MaxCopies(token, availableTiers[token]) && left > 0 && HeldVoidItem(targets, token) == null;
                     })
                     .Select(token => Gain(current, token))
                     .OrderByDescending(gain => gain.Score).FirstOrDefault();

@@ -317,13 +317,22 @@ namespace RoR2BuildAssistant
                 copy[token] += owned;
                 copy[baseItem] = 0;
             }
-            foreach (var pair in Corrupts)
-                if (string.Equals(pair.Value, token, StringComparison.OrdinalIgnoreCase) && copy.TryGetValue(pair.Key, out owned) && owned > 0)
-                {
-                    copy[pair.Key] += copy[token];
-                    copy[token] = 0;
-                }
+            string voidItem = HeldVoidItem(copy, token);
+            if (voidItem != null)
+            {
+                copy[voidItem] += copy[token];
+                copy[token] = 0;
+            }
             return copy;
+        }
+
+        // The void item held in the inventory that corrupts this token, or null.
+        private static string HeldVoidItem(IDictionary<string, int> inventory, string token)
+        {
+            int held;
+            foreach (var pair in Corrupts)
+                if (string.Equals(pair.Value, token, StringComparison.OrdinalIgnoreCase) && inventory.TryGetValue(pair.Key, out held) && held > 0) return pair.Key;
+            return null;
         }
 
         public ItemGain Gain(IDictionary<string, int> inventory, string token, int copies = 1)
@@ -519,8 +528,7 @@ namespace RoR2BuildAssistant
                         // The per-token cap is MaxCopies × level: a Tier2 item at level 2 may
                         // reach 12 copies. As in PlanTargets, the item a held void item corrupts
                         // is no candidate, since its copies would turn into the void item.
-                        return owned < MaxCopies(token, tier) * level
-                            && !Corrupts.Any(pair => current.ContainsKey(pair.Key) && current[pair.Key] > 0 && string.Equals(pair.Value, token, StringComparison.OrdinalIgnoreCase));
+                        return owned < MaxCopies(token, tier) * level && HeldVoidItem(current, token) == null;
                     })
                     .Select(token => Gain(current, token))
                     .OrderByDescending(gain => gain.Score).FirstOrDefault();
